@@ -113,7 +113,7 @@ public sealed class SystemReactiveBridgeGenerator : IIncrementalGenerator
 
                                                          public global::System.DateTimeOffset Now => _inner.Now;
 
-                                                         public long Timestamp => _inner.Now.UtcTicks;
+                                                         public long Timestamp => global::System.Diagnostics.Stopwatch.GetTimestamp();
 
                                                          public void Schedule(global::ReactiveUI.Primitives.Concurrency.IWorkItem item)
                                                          {
@@ -146,7 +146,7 @@ public sealed class SystemReactiveBridgeGenerator : IIncrementalGenerator
                                                              var ticks = dueTimestamp - timestamp;
                                                              return ticks >= global::System.TimeSpan.MaxValue.Ticks
                                                                  ? global::System.TimeSpan.MaxValue
-                                                                 : global::System.TimeSpan.FromTicks(ticks);
+                                                                 : global::System.TimeSpan.FromSeconds((double)ticks / global::System.Diagnostics.Stopwatch.Frequency);
                                                          }
 
                                                          private static global::System.IDisposable Execute(global::ReactiveUI.Primitives.Concurrency.IWorkItem item)

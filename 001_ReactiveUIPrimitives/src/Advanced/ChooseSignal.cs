@@ -17,6 +17,8 @@ namespace ReactiveUI.Primitives.Advanced;
 /// Composes a source and a chooser: whenever the source emits, the chooser is evaluated and emits
 /// a derived value only when the chooser returns <c>(true, value)</c>.
 /// </summary>
+/// <typeparam name="TIn">Source value type.</typeparam>
+/// <typeparam name="TOut">Output value type.</typeparam>
 [DebuggerDisplay("ChooseSignal<{typeof(TIn).Name,nq}>")]
 public sealed class ChooseSignal<TIn, TOut> : IObservable<TOut>
 {
@@ -86,13 +88,15 @@ public sealed class ChooseSignal<TIn, TOut> : IObservable<TOut>
 /// The per-subscription witness for <see cref="ChooseSignal{TIn, TOut}"/>. Evaluates the chooser
 /// inline on every OnNext and only forwards the projected value when the chooser accepts it.
 /// </summary>
+/// <typeparam name="TIn">Source value type.</typeparam>
+/// <typeparam name="TOut">Output value type.</typeparam>
 [DebuggerDisplay("ChooseWitness: Subscription = {_subscription}")]
 public sealed class ChooseWitness<TIn, TOut> : IObserver<TIn>, IDisposable
 {
     private IObserver<TOut> _downstream;
     private Func<TIn, (bool ok, TOut value)> _chooser;
 
-    private IDisposable _subscription;
+    private IDisposable? _subscription;
     /// <summary>
     /// This stop flag is passed by reference, together with _subscription, to every WitnessLifetime
     /// call. OnNext reads it before doing any work.

@@ -43,8 +43,8 @@ public sealed class KeepKeepSignal<T> : IRequireCurrentThread<T>, IObservable<T>
             {
                 // The int overload is used only when the source is a whole-number sequence, so T
                 // is int here and the delegates can be reinterpreted without a checked cast.
-                Func<int, bool> first = UnsafeCast.As<Func<int, bool>>(p.First);
-                Func<int, bool> second = UnsafeCast.As<Func<int, bool>>(p.Second);
+                Func<int, bool> first = Unsafe.As<Func<int, bool>>(p.First);
+                Func<int, bool> second = Unsafe.As<Func<int, bool>>(p.Second);
                 return first(item) && second(item);
             },
             static (T item, StagePair<Func<T, bool>, Func<T, bool>> p) => p.First(item) && p.Second(item),

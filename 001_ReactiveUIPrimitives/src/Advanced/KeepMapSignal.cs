@@ -43,7 +43,7 @@ public sealed class KeepMapSignal<TSource, TResult> : IRequireCurrentThread<TRes
             {
                 // Reached only for whole-number sources, where TSource is int, so both delegates
                 // are reinterpreted as int-taking delegates.
-                Func<int, bool> predicate = UnsafeCast.As<Func<int, bool>>(s.First);
+                Func<int, bool> predicate = Unsafe.As<Func<int, bool>>(s.First);
                 if (!predicate(item))
                 {
                     // A default outcome has its flag false, which marks the value as dropped; no
@@ -51,7 +51,7 @@ public sealed class KeepMapSignal<TSource, TResult> : IRequireCurrentThread<TRes
                     return default;
                 }
 
-                Func<int, TResult> selector = UnsafeCast.As<Func<int, TResult>>(s.Second);
+                Func<int, TResult> selector = Unsafe.As<Func<int, TResult>>(s.Second);
                 // Projection happens only after the predicate accepts, so the selector is never
                 // called on a rejected value.
                 return new ProjectedOutcome<TResult>(true, selector(item));

@@ -82,7 +82,7 @@ public sealed class TakeSignal<T> : IObservable<T>
 
         // Subscribing through the trampoline queues the subscription instead of recursing when the
         // current-thread sequencer needs it.
-        if (CurrentThreadRequirement.IsRequired<T>(_source)
+        if (DirectSequenceEmission.RequiresCurrentThread(_source)
             && CurrentThreadSequencer.IsScheduleRequired)
         {
             return CurrentThreadSequencer.RunTrampoline(

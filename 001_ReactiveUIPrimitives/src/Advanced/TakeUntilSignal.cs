@@ -114,8 +114,8 @@ public sealed class TakeUntilSignal<T, TOther> : IObservable<T>
 
         // The trampoline is used if either stream requires it. The tuple state and the static
         // lambda avoid allocating a closure.
-        var requiresTrampoline = CurrentThreadRequirement.IsRequired<T>(_source)
-            || CurrentThreadRequirement.IsRequired<TOther>(_other);
+        var requiresTrampoline = DirectSequenceEmission.RequiresCurrentThread(_source)
+            || DirectSequenceEmission.RequiresCurrentThread(_other);
         return SubscriptionScheduling.NowOrOnTrampoline(
             requiresTrampoline,
             (this, observer),

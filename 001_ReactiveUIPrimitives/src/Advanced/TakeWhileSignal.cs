@@ -93,7 +93,7 @@ public sealed class TakeWhileSignal<T> : IObservable<T>
         }
 
         return SubscriptionScheduling.NowOrOnTrampoline(
-            CurrentThreadRequirement.IsRequired<T>(_source),
+            DirectSequenceEmission.RequiresCurrentThread(_source),
             (this, observer),
             static s => s.Item1.SubscribeCore(s.Item2));
     }

@@ -27,7 +27,7 @@ internal static class DirectSequenceEmission
     /// subscribing on the current thread; any other source gives false.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    internal static bool RequiresCurrentThread<TSource>(IObservable<TSource> source) =>
+    internal static bool RequiresCurrentThread<TSource>(this IObservable<TSource> source) =>
         source is IRequireCurrentThread<TSource> requirer && requirer.IsRequiredSubscribeOnCurrentThread();
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -82,7 +82,7 @@ internal static class DirectSequenceEmission
     /// both this observer path and the callback path in TrySubscribeProjectedCallbacks.
     /// </summary>
     internal static bool TrySubscribeProjected<TSource, TContext, TResult>(
-        IObservable<TSource> source,
+        this IObservable<TSource> source,
         TContext context,
         Func<int, TContext, TResult> projectInt,
         Func<TSource, TContext, TResult> projectItem,
@@ -148,7 +148,7 @@ internal static class DirectSequenceEmission
     /// drops the item; otherwise Value is forwarded.
     /// </summary>
     internal static bool TrySubscribeFilteredProjection<TSource, TContext, TResult>(
-        IObservable<TSource> source,
+        this IObservable<TSource> source,
         TContext context,
         Func<int, TContext, ProjectedOutcome<TResult>> evaluateInt,
         Func<TSource, TContext, ProjectedOutcome<TResult>> evaluateItem,
@@ -202,7 +202,7 @@ internal static class DirectSequenceEmission
             {
                 accepted = acceptInt(raw, context);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 // Only non-fatal exceptions thrown by the filter are caught; an exception from the
                 // OnNext callback below is outside the try and propagates to the caller. True is
@@ -252,7 +252,7 @@ internal static class DirectSequenceEmission
     /// Range-driven filtered projection delivered to callbacks; only range sources are handled.
     /// </summary>
     internal static bool TrySubscribeRangeFilteredProjectionCallbacks<TSource, TContext, TResult>(
-        IObservable<TSource> source,
+        this IObservable<TSource> source,
         TContext context,
         Func<int, TContext, ProjectedOutcome<TResult>> evaluateInt,
         DirectObserverCallbacks<TResult> callbacks)
@@ -274,7 +274,7 @@ internal static class DirectSequenceEmission
                 // whether anything is delivered.
                 outcome = evaluateInt(start + index, context);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 callbacks.OnError(error);
                 return true;
@@ -340,7 +340,7 @@ internal static class DirectSequenceEmission
             {
                 accepted = acceptInt(raw, context);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 observer.OnError(error);
                 return;
@@ -373,7 +373,7 @@ internal static class DirectSequenceEmission
             {
                 accepted = acceptItem(value, context);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 observer.OnError(error);
                 return;
@@ -410,7 +410,7 @@ internal static class DirectSequenceEmission
                 // propagates instead of being reported to the same sink as an error.
                 result = projectInt(start + index, context);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 sink.Error(error);
                 return;
@@ -440,7 +440,7 @@ internal static class DirectSequenceEmission
             {
                 result = projectItem(value, context);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 sink.Error(error);
                 return;
@@ -474,7 +474,7 @@ internal static class DirectSequenceEmission
                 // observer sees 5 and 6 and then the error, never 7.
                 callback(state, raw);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 observer.OnError(error);
                 return;
@@ -503,7 +503,7 @@ internal static class DirectSequenceEmission
             {
                 callback(state, value);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 observer.OnError(error);
                 return;
@@ -524,7 +524,7 @@ internal static class DirectSequenceEmission
             {
                 onCompleted();
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 // A failing completion action replaces completion with an error, so the observer
                 // still receives exactly one terminal signal.
@@ -552,7 +552,7 @@ internal static class DirectSequenceEmission
                 // The raw value is start plus index, as in the other range loops.
                 outcome = evaluateInt(start + index, context);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 observer.OnError(error);
                 return;
@@ -584,7 +584,7 @@ internal static class DirectSequenceEmission
             {
                 outcome = evaluateItem(value, context);
             }
-            catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+            catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
             {
                 observer.OnError(error);
                 return;
@@ -682,7 +682,7 @@ internal static class DirectSequenceEmission
             current = accumulator(current, item);
             return true;
         }
-        catch (Exception error) when (!UnaryWitnessDelivery.IsFatal(error))
+        catch (Exception error) when (!FatalExceptionHelper.IsFatal(error))
         {
             observer.OnError(error);
             return false;
