@@ -35,7 +35,7 @@ public sealed class DelayStartSignal<T> : IObservable<T>
         ArgumentExceptionHelper.ThrowIfNull(observer);
         var source = _source;
         var start = new ScheduledItem<long>(Sequencer.DueTimestamp(_sequencer.Timestamp, _delay), Comparer<long>.Default, _ => source.Subscribe(observer));
-        Sequencer.Schedule(_sequencer, start, _delay);
+        Sequencer.Schedule(_sequencer, start);
         return start;
     }
 }

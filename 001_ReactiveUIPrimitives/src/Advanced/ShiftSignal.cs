@@ -76,7 +76,7 @@ public sealed class ShiftSignal<T> : IObservable<T>
                 _drain = drain;
             }
 
-            sequencer.Schedule(drain, due);
+            Sequencer.Schedule(sequencer, drain);
         }
 
         private IDisposable Drain(ScheduledItem<long> item)

@@ -51,7 +51,7 @@ public sealed class ShiftedRangeSignal<T> : IObservable<T>
 
             return EmptyDisposable.Instance;
         });
-        Sequencer.Schedule(_sequencer, emit, _delay);
+        Sequencer.Schedule(_sequencer, emit);
         return emit;
     }
 }

@@ -20,19 +20,18 @@ public static class Sequencer
     /// <returns>The normalized span.</returns>
     public static TimeSpan Normalize(TimeSpan timeSpan) => timeSpan < TimeSpan.Zero ? TimeSpan.Zero : timeSpan;
 
-    /// <summary>Runs the item on <paramref name="sequencer"/> once <paramref name="delay"/> has passed.</summary>
+    /// <summary>Runs the item on <paramref name="sequencer"/> at its due timestamp, or at once when that has passed.</summary>
     /// <param name="sequencer">The sequencer.</param>
-    /// <param name="item">The work item.</param>
-    /// <param name="delay">The delay; zero or less runs it as soon as possible.</param>
-    internal static void Schedule(ISequencer sequencer, IWorkItem item, TimeSpan delay)
+    /// <param name="item">The work item, due at a timestamp in <see cref="Stopwatch"/> ticks.</param>
+    internal static void Schedule(ISequencer sequencer, ScheduledItem<long> item)
     {
-        if (delay <= TimeSpan.Zero)
+        if (item.DueTime <= sequencer.Timestamp)
         {
             sequencer.Schedule(item);
             return;
         }
 
-        sequencer.Schedule(item, DueTimestamp(sequencer.Timestamp, delay));
+        sequencer.Schedule(item, item.DueTime);
     }
 
     /// <summary>Returns the timestamp <paramref name="delay"/> after <paramref name="timestamp"/>.</summary>
