@@ -124,6 +124,60 @@ public class FoundationTests
         Assert.True(completed);
     }
 
+    [Fact]
+    public void ASubscriptionHandedOverAfterTheEndIsDisposedAtOnce()
+    {
+        var ended = new EndingSource();
+
+        FusedMapSignal<int, int>.Create(ended, x => x).Subscribe(new Recorder<int>());
+        SkipSignal<int>.Create(ended, 1).Subscribe(new Recorder<int>());
+        ChooseSignal<int, int>.Create(ended, x => (true, x)).Subscribe(new Recorder<int>());
+
+        Assert.Equal(3, ended.Disposals);
+    }
+
+    [Fact]
+    public void AThrowingObserverStopsTheSubscriptionAndTheExceptionGoesOn()
+    {
+        var source = new ManualSource<int>();
+        ChooseSignal<int, int>.Create(source, x => (true, x)).Subscribe(Witness.Create<int>(_ => throw new InvalidOperationException()));
+
+        Assert.Throws<InvalidOperationException>(() => source.Next(1));
+        Assert.Equal(0, source.Active);
+    }
+
+    [Fact]
+    public void AnEnumerationErrorEndsAListSignalInOnError()
+    {
+        static IEnumerable<int> Failing()
+        {
+            yield return 1;
+            throw new InvalidOperationException();
+        }
+
+        var observed = new Recorder<int>();
+        new FromEnumerableSignal<int>(Failing()).Subscribe(observed);
+
+        Assert.Equal([1], observed.Values);
+        Assert.IsType<InvalidOperationException>(observed.Error);
+    }
+
+    private sealed class EndingSource : IObservable<int>
+    {
+        public int Disposals { get; private set; }
+
+        public IDisposable Subscribe(IObserver<int> observer)
+        {
+            observer.OnCompleted();
+            return new Counted(this);
+        }
+
+        private sealed class Counted(EndingSource owner) : IDisposable
+        {
+            public void Dispose() => owner.Disposals++;
+        }
+    }
+
     private sealed class ThrowingSource<T> : IObservable<T>
     {
         public IDisposable Subscribe(IObserver<T> observer) => throw new NotSupportedException();

@@ -109,6 +109,40 @@ public class OperatorTests
     }
 
     [Fact]
+    public void TakeUntilNeverSubscribesASourceThatTheOtherStoppedAlready()
+    {
+        var source = new ManualSource<int>();
+
+        var observed = Collect(TakeUntilSignal<int, string>.Create(source, new ImmediateReturnSignal<string>("now")));
+
+        Assert.Equal(0, source.Subscriptions);
+        Assert.Equal(1, observed.Completions);
+    }
+
+    [Fact]
+    public void TakeUntilNeverOverlapsAValueWithTheOthersSignalFromAnotherThread()
+    {
+        var source = new ManualSource<int>();
+        var other = new ManualSource<string>();
+        var events = new List<string>();
+        TakeUntilSignal<int, string>.Create(source, other).Subscribe(Witness.Create<int>(
+            value =>
+            {
+                events.Add($"value {value}");
+                var stopper = new Thread(() => other.Next("stop"));
+                stopper.Start();
+                stopper.Join();
+                events.Add("value delivered");
+            },
+            null,
+            () => events.Add("completed")));
+
+        source.Next(1);
+
+        Assert.Equal(["value 1", "value delivered", "completed"], events);
+    }
+
+    [Fact]
     public void TakeUntilCancellationCompletesWhenTheTokenIsCancelled()
     {
         var source = new ManualSource<int>();

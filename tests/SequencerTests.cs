@@ -60,6 +60,40 @@ public class SequencerTests
     }
 
     [Fact]
+    public void ShiftPassesAnErrorAtOnceAndDropsWhatIsPending()
+    {
+        var source = new ManualSource<int>();
+        var observed = new Recorder<int>();
+        new AbsoluteShiftSignal<int>(source, DateTimeOffset.UtcNow.AddMilliseconds(100)).Subscribe(observed);
+
+        source.Next(1);
+        source.Fail(new InvalidOperationException());
+        Assert.IsType<InvalidOperationException>(observed.Error);
+        Thread.Sleep(250);
+
+        Assert.Empty(observed.Values);
+    }
+
+    [Fact]
+    public void TheTrampolineRunsQueuedItemsInDueOrderAfterTheFirstWork()
+    {
+        var order = new List<string>();
+        var trampoline = Sequencer.CurrentThread;
+
+        var result = CurrentThreadSequencer.RunTrampoline(order, o =>
+        {
+            trampoline.Schedule(ScheduledItem.Create(trampoline, "late", (_, name) => Record(o, name), 0L), trampoline.Timestamp + (Stopwatch.Frequency / 50));
+            trampoline.Schedule(ScheduledItem.Create(trampoline, "soon", (_, name) => Record(o, name), 0L));
+            o.Add("first");
+            return 42;
+        });
+
+        Assert.Equal(42, result);
+        Assert.Equal(["first", "soon", "late"], order);
+        Assert.True(CurrentThreadSequencer.IsScheduleRequired);
+    }
+
+    [Fact]
     public void ShiftOnTheCurrentThreadDeliversARangeAtTheDueTime()
     {
         var observed = new Recorder<int>();
@@ -122,9 +156,9 @@ public class SequencerTests
     public void ScheduledItemRunsOnceWithItsSchedulerAndStateAndSortsByDueTime()
     {
         var calls = new List<(ISequencer, string)>();
-        var late = ScheduledItem.Create(Sequencer.Immediate, "late", (s, state) => Record(calls, s, state), 20);
-        var early = ScheduledItem.Create(Sequencer.CurrentThread, "early", (s, state) => Record(calls, s, state), 10, Comparer<int>.Default);
-        var cancelled = ScheduledItem.Create(Sequencer.Immediate, "cancelled", (s, state) => Record(calls, s, state), 0);
+        var late = ScheduledItem.Create(Sequencer.Immediate, "late", (s, state) => Record(calls, (s, state)), 20);
+        var early = ScheduledItem.Create(Sequencer.CurrentThread, "early", (s, state) => Record(calls, (s, state)), 10, Comparer<int>.Default);
+        var cancelled = ScheduledItem.Create(Sequencer.Immediate, "cancelled", (s, state) => Record(calls, (s, state)), 0);
         List<ScheduledItem<int>> items = [late, cancelled, early];
 
         items.Sort();
@@ -136,13 +170,13 @@ public class SequencerTests
 
         Assert.Equal([cancelled, early, late], items);
         Assert.Equal([(Sequencer.CurrentThread, "early"), (Sequencer.Immediate, "late")], calls);
-        Assert.Throws<ArgumentNullException>(() => ScheduledItem.Create<int, string>(null!, "x", (s, state) => Record(calls, s, state), 0));
+        Assert.Throws<ArgumentNullException>(() => ScheduledItem.Create<int, string>(null!, "x", (s, state) => Record(calls, (s, state)), 0));
         Assert.Throws<ArgumentNullException>(() => ScheduledItem.Create<int, string>(Sequencer.Immediate, "x", null!, 0));
     }
 
-    private static IDisposable Record(List<(ISequencer, string)> calls, ISequencer sequencer, string state)
+    private static IDisposable Record<T>(List<T> calls, T call)
     {
-        calls.Add((sequencer, state));
+        calls.Add(call);
         return ReactiveUI.Primitives.Disposables.EmptyDisposable.Instance;
     }
 

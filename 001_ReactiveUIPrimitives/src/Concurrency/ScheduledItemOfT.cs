@@ -10,7 +10,7 @@ namespace ReactiveUI.Primitives.Concurrency;
 /// </summary>
 /// <typeparam name="TAbsolute">The type of the due time.</typeparam>
 [DebuggerDisplay("ScheduledItem: DueTime = {DueTime}")]
-public sealed class ScheduledItem<TAbsolute> : IWorkItem, IsDisposed, IDisposable, IComparable<ScheduledItem<TAbsolute>>
+public sealed class ScheduledItem<TAbsolute> : IWorkItem, IsDisposed, IComparable<ScheduledItem<TAbsolute>>
     where TAbsolute : IComparable<TAbsolute>
 {
     private readonly IComparer<TAbsolute> _comparer;
