@@ -17,7 +17,6 @@ public sealed class MultipleDisposable : IDisposable
     /// <param name="item">The disposable to add.</param>
     public void Add(IDisposable item)
     {
-        ArgumentExceptionHelper.ThrowIfNull(item);
         lock (_items)
         {
             if (!_disposed)

@@ -8,7 +8,7 @@ namespace ReactiveUI.Primitives.Signals;
 /// Completes at once without values.
 /// </summary>
 /// <typeparam name="T">The element type.</typeparam>
-public sealed class ImmutableEmptySignal<T> : IInlineSignal<T>
+public sealed class ImmutableEmptySignal<T> : IObservable<T>
 {
     /// <summary>The single shared instance.</summary>
     public static readonly ImmutableEmptySignal<T> Instance = new();
@@ -22,13 +22,6 @@ public sealed class ImmutableEmptySignal<T> : IInlineSignal<T>
     {
         ArgumentExceptionHelper.ThrowIfNull(observer);
         observer.OnCompleted();
-        return EmptyDisposable.Instance;
-    }
-
-    /// <inheritdoc />
-    public IDisposable Subscribe(Action<T> onNext, Action<Exception> onError, Action onCompleted)
-    {
-        onCompleted();
         return EmptyDisposable.Instance;
     }
 }

@@ -15,7 +15,6 @@ public sealed class RangeSignal : IObservable<int>
     /// <param name="count">The number of values.</param>
     public RangeSignal(int start, int count)
     {
-        ArgumentOutOfRangeExceptionHelper.ThrowIfNegative(count);
         Start = start;
         Count = count;
     }

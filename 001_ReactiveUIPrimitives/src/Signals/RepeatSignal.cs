@@ -18,7 +18,6 @@ public sealed class RepeatSignal<T> : IObservable<T>, ICountSource
     /// <param name="count">How many times it is emitted.</param>
     public RepeatSignal(T value, int count)
     {
-        ArgumentOutOfRangeExceptionHelper.ThrowIfNegative(count);
         _value = value;
         _count = count;
     }
