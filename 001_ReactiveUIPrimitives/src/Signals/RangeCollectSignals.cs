@@ -2,8 +2,6 @@
  * The collect signals over an int range: the one array or list is built from Start and Count
  * without subscribing to the range. T is int wherever these are built.
  */
-using ReactiveUI.Primitives.Advanced;
-
 namespace ReactiveUI.Primitives.Signals;
 
 /// <summary>
@@ -46,16 +44,28 @@ public sealed class RangeArraySignal<T> : IObservable<T[]>
 [DebuggerDisplay("RangeListSignal: Range = {_range}")]
 public sealed class RangeListSignal<T> : IObservable<IList<T>>
 {
-    private readonly RangeArraySignal<T> _array;
+    private readonly RangeSignal _range;
 
     /// <summary>Initializes a new instance of the <see cref="RangeListSignal{T}"/> class.</summary>
     /// <param name="range">The range.</param>
-    public RangeListSignal(RangeSignal range) => _array = new RangeArraySignal<T>(range);
+    public RangeListSignal(RangeSignal range)
+    {
+        ArgumentExceptionHelper.ThrowIfNull(range);
+        _range = range;
+    }
 
     /// <inheritdoc />
     public IDisposable Subscribe(IObserver<IList<T>> observer)
     {
         ArgumentExceptionHelper.ThrowIfNull(observer);
-        return _array.Subscribe(new EmptyWitness<T[]>(values => observer.OnNext(new List<T>(values)), observer.OnError, observer.OnCompleted));
+        var values = new List<int>(_range.Count);
+        for (var i = 0; i < _range.Count; i++)
+        {
+            values.Add(_range.Start + i);
+        }
+
+        observer.OnNext((IList<T>)(object)values);
+        observer.OnCompleted();
+        return EmptyDisposable.Instance;
     }
 }
