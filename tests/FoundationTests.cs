@@ -1,4 +1,5 @@
 // Jobs of the foundation: the void and cancellation signals, flat map, and the safe subscription.
+using System.Reactive.Linq;
 using ReactiveUI.Primitives;
 using ReactiveUI.Primitives.Advanced;
 using ReactiveUI.Primitives.Signals;
@@ -57,6 +58,31 @@ public class FoundationTests
         Assert.Equal([5, 10, 11, 20, 21], observed.Values);
         Assert.Equal(1, observed.Completions);
         Assert.Same(ImmutableEmptySignal<int>.Instance, FlatMapSignal<int, int>.CreateBind(ImmutableEmptySignal<int>.Instance, n => new RangeSignal(n, 1)));
+    }
+
+    [Fact]
+    public void FlatMapKeepsQueuedInnersAheadOfAValueThatArrivesAsAnInnerEnds()
+    {
+        var source = new ManualSource<int>();
+        IObserver<int>? first = null;
+        // Releasing the first inner brings the next outer value from another thread, after that inner has ended.
+        var firstInner = Observable.Create<int>(o =>
+        {
+            first = o;
+            return () =>
+            {
+                var other = new Thread(() => source.Next(3));
+                other.Start();
+                other.Join();
+            };
+        });
+        var observed = new Recorder<int>();
+        FlatMapSignal<int, int>.Create(source, n => n == 0 ? firstInner : new RangeSignal(n * 10, 2)).Subscribe(observed);
+
+        source.Next(0, 1);
+        first!.OnCompleted();
+
+        Assert.Equal([10, 11, 30, 31], observed.Values);
     }
 
     [Theory]

@@ -396,8 +396,9 @@ public sealed class FlatMapCoordinator<TSource, TResult> : IObserver<TSource>, I
     }
 
     /// <summary>
-    /// If idle, claims the active slot and returns true so the caller subscribes on the current
-    /// stack; otherwise the inner is queued in FIFO order.
+    /// If idle with nothing queued, claims the active slot and returns true so the caller subscribes
+    /// on the current stack; otherwise the inner is queued in FIFO order, behind the inners that the
+    /// pending Drain will start first.
     /// </summary>
     private bool TryStartOrQueue(IObservable<TResult> inner)
     {
@@ -408,7 +409,7 @@ public sealed class FlatMapCoordinator<TSource, TResult> : IObserver<TSource>, I
                 return false;
             }
 
-            if (!_active)
+            if (!_active && _queue is not { Count: > 0 })
             {
                 _active = true;
                 return true;
