@@ -77,6 +77,11 @@ public class BridgeTests
         Assert.IsType<InvalidOperationException>(failed.End!.Value.Exception);
         Assert.Equal([4, 5], new PrimitivesSource([4, 5], null).ToObservable().ToList().Wait());
         Assert.Throws<TimeoutException>(() => new PrimitivesSource([4], new TimeoutException()).ToObservable().Wait());
+        var resumed = new Recorder<int>();
+        new PrimitivesSource([4, 5], null, new TimeoutException()).ToObservable().Subscribe(resumed);
+        Assert.Equal([4], resumed.Values);
+        Assert.IsType<TimeoutException>(resumed.Error);
+        Assert.Equal(0, resumed.Completions);
         Assert.Throws<ArgumentNullException>(() => ((IObservable<int>)null!).ToObservableAsync());
         Assert.Throws<ArgumentNullException>(() => ((IObservableAsync<int>)null!).ToObservable());
     }
@@ -90,6 +95,8 @@ public class BridgeTests
         await new PrimitivesSource([3], new TimeoutException()).AsSystemReactiveAsyncObservable().SubscribeAsync(system);
         var viaObservers = new SystemRecorder();
         await new SystemSource([5], new InvalidOperationException()).SubscribeAsync(viaObservers.AsPrimitivesAsyncObserver().AsSystemReactiveAsyncObserver());
+        var resumed = new SystemRecorder();
+        await new PrimitivesSource([6, 7], null, new TimeoutException()).AsSystemReactiveAsyncObservable().SubscribeAsync(resumed);
 
         Assert.Equal([1, 2], primitives.Values);
         Assert.False(primitives.End!.Value.IsFailure);
@@ -97,6 +104,9 @@ public class BridgeTests
         Assert.IsType<TimeoutException>(system.Error);
         Assert.Equal([5], viaObservers.Values);
         Assert.IsType<InvalidOperationException>(viaObservers.Error);
+        Assert.Equal([6], resumed.Values);
+        Assert.IsType<TimeoutException>(resumed.Error);
+        Assert.False(resumed.Completed);
         Assert.Throws<ArgumentNullException>(() => ((IAsyncObservable<int>)null!).AsPrimitivesAsyncObservable());
         Assert.Throws<ArgumentNullException>(() => ((IObserverAsync<int>)null!).AsSystemReactiveAsyncObserver());
     }
@@ -130,13 +140,18 @@ public class BridgeTests
         public ValueTask DisposeAsync() => default;
     }
 
-    private sealed class PrimitivesSource(int[] values, Exception? error) : SignalAsync<int>
+    // Reports the resumable error, when given, after each value.
+    private sealed class PrimitivesSource(int[] values, Exception? error, Exception? resumable = null) : SignalAsync<int>
     {
         protected override async ValueTask<IAsyncDisposable> SubscribeAsyncCore(IObserverAsync<int> observer, CancellationToken cancellationToken)
         {
             foreach (var value in values)
             {
                 await observer.OnNextAsync(value, cancellationToken);
+                if (resumable is not null)
+                {
+                    await observer.OnErrorResumeAsync(resumable, cancellationToken);
+                }
             }
 
             await observer.OnCompletedAsync(error is null ? Result.Success : Result.Failure(error));
@@ -162,7 +177,13 @@ public class BridgeTests
             return default;
         }
 
-        public ValueTask OnCompletedAsync() => default;
+        public bool Completed { get; private set; }
+
+        public ValueTask OnCompletedAsync()
+        {
+            Completed = true;
+            return default;
+        }
     }
 
     private sealed class SystemSource(int[] values, Exception? error) : IAsyncObservable<int>

@@ -149,18 +149,29 @@ public sealed class SystemReactiveAsyncBridgeGenerator : IIncrementalGenerator
             private sealed class SystemAsyncObserverToPrimitivesObserver<T>(global::System.IAsyncObserver<T> observer)
                 : global::ReactiveUI.Primitives.Async.IObserverAsync<T>
             {
+                // A resumable error ends the System observer's sequence, so nothing is forwarded after it.
+                private bool _stopped;
+
                 public global::System.Threading.Tasks.ValueTask OnNextAsync(
                     T value,
                     global::System.Threading.CancellationToken cancellationToken) =>
-                    cancellationToken.IsCancellationRequested ? default : observer.OnNextAsync(value);
+                    cancellationToken.IsCancellationRequested || _stopped ? default : observer.OnNextAsync(value);
 
                 public global::System.Threading.Tasks.ValueTask OnErrorResumeAsync(
                     global::System.Exception error,
-                    global::System.Threading.CancellationToken cancellationToken) =>
-                    cancellationToken.IsCancellationRequested ? default : observer.OnErrorAsync(error);
+                    global::System.Threading.CancellationToken cancellationToken)
+                {
+                    if (cancellationToken.IsCancellationRequested || _stopped)
+                    {
+                        return default;
+                    }
+
+                    _stopped = true;
+                    return observer.OnErrorAsync(error);
+                }
 
                 public global::System.Threading.Tasks.ValueTask OnCompletedAsync(global::ReactiveUI.Primitives.Result result) =>
-                    result.IsFailure ? observer.OnErrorAsync(GetResultException(result.Exception)) : observer.OnCompletedAsync();
+                    _stopped ? default : result.IsFailure ? observer.OnErrorAsync(GetResultException(result.Exception)) : observer.OnCompletedAsync();
 
                 public global::System.Threading.Tasks.ValueTask DisposeAsync() => default;
             }

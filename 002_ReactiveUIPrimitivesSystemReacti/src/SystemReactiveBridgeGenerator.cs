@@ -414,9 +414,16 @@ public sealed class SystemReactiveBridgeGenerator : IIncrementalGenerator
                                                      private sealed class BridgeAsyncWitness(global::System.IObserver<T> observer)
                                                          : global::ReactiveUI.Primitives.Async.IObserverAsync<T>
                                                      {
+                                                         // A resumable error ends the System observer's sequence, so nothing is forwarded after it.
+                                                         private bool _stopped;
+
                                                          public global::System.Threading.Tasks.ValueTask OnNextAsync(T value, global::System.Threading.CancellationToken cancellationToken)
                                                          {
-                                                             observer.OnNext(value);
+                                                             if (!_stopped)
+                                                             {
+                                                                 observer.OnNext(value);
+                                                             }
+
                                                              return default;
                                                          }
 
@@ -424,12 +431,22 @@ public sealed class SystemReactiveBridgeGenerator : IIncrementalGenerator
                                                              global::System.Exception error,
                                                              global::System.Threading.CancellationToken cancellationToken)
                                                          {
-                                                             observer.OnError(error);
+                                                             if (!_stopped)
+                                                             {
+                                                                 _stopped = true;
+                                                                 observer.OnError(error);
+                                                             }
+
                                                              return default;
                                                          }
 
                                                          public global::System.Threading.Tasks.ValueTask OnCompletedAsync(global::ReactiveUI.Primitives.Result result)
                                                          {
+                                                             if (_stopped)
+                                                             {
+                                                                 return default;
+                                                             }
+
                                                              if (result.IsFailure)
                                                              {
                                                                  observer.OnError(result.Exception);
