@@ -38,8 +38,7 @@ internal static class AbsoluteDueTime
         if (source is RangeSignal range && typeof(T) == typeof(int))
         {
             // Optimize for range with asynchronous scheduler
-            var src = new ShiftedRangeSignal<T>(range, normalized, scheduler);
-            return src.Subscribe(observer);
+            return new ShiftedRangeSignal<T>(range, normalized, scheduler).Subscribe(observer);
         }
 
         // Every other source uses the caller's factory with the same normalized delay and

@@ -71,8 +71,7 @@ public sealed class TakeUntilSignal<T, TOther> : IObservable<T>
             }
         }
 
-        IObservable<T> result = new TakeUntilSignal<T, TOther>(source, other);
-        return result;
+        return new TakeUntilSignal<T, TOther>(source, other);
     }
 
     /// <summary>
@@ -103,8 +102,7 @@ public sealed class TakeUntilSignal<T, TOther> : IObservable<T>
 
         // The token is wrapped in a CancellationSignal, which takes the place of the other stream
         // with RxVoid items.
-        IObservable<T> result = new TakeUntilSignal<T, RxVoid>(source, new CancellationSignal(cancellationToken));
-        return result;
+        return new TakeUntilSignal<T, RxVoid>(source, new CancellationSignal(cancellationToken));
     }
 
     /// <inheritdoc />

@@ -61,8 +61,7 @@ public sealed class TakeWhileSignal<T> : IObservable<T>
         {
             // Every source other than the shared Empty and Never instances is wrapped. Those two
             // are returned unchanged further below.
-            IObservable<T> result = new TakeWhileSignal<T>(source, predicate);
-            return result;
+            return new TakeWhileSignal<T>(source, predicate);
         }
 
         return source;

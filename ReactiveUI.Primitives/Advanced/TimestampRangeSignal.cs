@@ -39,14 +39,12 @@ public sealed class TimestampRangeSignal<T> : IInlineSignal<Moment<T>>
         // int to T.
         if (source is RangeSignal range && typeof(T) == typeof(int))
         {
-            IObservable<Moment<T>> timestampedRange = new TimestampRangeSignal<T>(range, scheduler);
-            return timestampedRange;
+            return new TimestampRangeSignal<T>(range, scheduler);
         }
 
         // Every other source is mapped item by item, reading the scheduler's time when each item
         // arrives.
-        IObservable<Moment<T>> result = new MapWithSignal<T, ISequencer, Moment<T>>(source, scheduler, CreateMoment);
-        return result;
+        return new MapWithSignal<T, ISequencer, Moment<T>>(source, scheduler, CreateMoment);
     }
 
     public IDisposable Subscribe(IObserver<Moment<T>> observer)

@@ -49,8 +49,7 @@ public sealed class UniqueBySignal<T, TKey> : IObservable<T>
             return source;
         }
 
-        IObservable<T> result = new UniqueBySignal<T, TKey>(source, keySelector, comparer ?? EqualityComparer<TKey>.Default);
-        return result;
+        return new UniqueBySignal<T, TKey>(source, keySelector, comparer ?? EqualityComparer<TKey>.Default);
     }
 
     public IDisposable Subscribe(IObserver<T> observer)
