@@ -100,14 +100,14 @@ public sealed class BufferCountSignal<T>
         // int before this call.
         var intObserver = Unsafe.As<IObserver<IList<int>>>(observer);
         var start = range.Start;
-        var remaining = range.Count;
+        var count = range.Count;
         var pos = 0;
 
-        while (pos < remaining)
+        while (pos < count)
         {
             // The last batch may be shorter. For example, Count 10 with window 4 gives batches of
             // 4, 4 and 2.
-            var size = Math.Min(windowSize, remaining - pos);
+            var size = Math.Min(windowSize, count - pos);
             var items = new int[size];
             for (var i = 0; i < size; i++)
             {

@@ -55,17 +55,17 @@ public sealed class TakeUntilSignal<T, TOther> : IObservable<T>
 
         // Only the shared Empty and Never signal types of TOther count here. Any other stream,
         // even one that emits at once, always gets the wrapper.
-        var otherIsFinite = other is ImmutableEmptySignal<TOther> or ImmutableNeverSignal<TOther>;
-        if (otherIsFinite)
+        var otherNeverEmits = other is ImmutableEmptySignal<TOther> or ImmutableNeverSignal<TOther>;
+        if (otherNeverEmits)
         {
-            var sourceIsFinite = source is
+            var sourceIsBuiltIn = source is
                 ImmutableEmptySignal<T> or
                 ImmutableNeverSignal<T> or
                 RangeSignal or
                 ImmediateReturnSignal<T>;
             // For example, a RangeSignal source paired with an ImmutableNeverSignal other is
             // returned as it is, with no wrapper allocated.
-            if (sourceIsFinite)
+            if (sourceIsBuiltIn)
             {
                 return source;
             }

@@ -189,7 +189,7 @@ internal static class DirectSequenceEmission
 
         // Reinterpreting OnNext as Action<int> is valid only because the check above proved
         // TSource is int.
-        Action<int> value = Unsafe.As<Action<int>>(callbacks.OnNext);
+        Action<int> intOnNext = Unsafe.As<Action<int>>(callbacks.OnNext);
         int start = range.Start;
         int count = range.Count;
         // Raw values run from Start upward, so Start 5 and Count 3 give 5, 6 and 7, and Count 0
@@ -213,7 +213,7 @@ internal static class DirectSequenceEmission
 
             if (accepted)
             {
-                value(raw);
+                intOnNext(raw);
             }
         }
 
@@ -329,7 +329,7 @@ internal static class DirectSequenceEmission
     {
         // Only OnNext goes through the reinterpreted reference; errors and completion use the
         // original observer, which is the same object.
-        IObserver<int> value = Unsafe.As<IObserver<int>>(observer);
+        IObserver<int> intObserver = Unsafe.As<IObserver<int>>(observer);
         int start = range.Start;
         int count = range.Count;
         for (int index = 0; index < count; index++)
@@ -350,7 +350,7 @@ internal static class DirectSequenceEmission
             {
                 // Exceptions from the observer's OnNext are not caught, so they leave the loop
                 // rather than becoming OnError.
-                value.OnNext(raw);
+                intObserver.OnNext(raw);
             }
         }
 
@@ -461,7 +461,7 @@ internal static class DirectSequenceEmission
         // The tap delegate was typed for TSource; reinterpreting it as taking an int relies on
         // TSource being int, which the caller checked.
         Action<TState, int> callback = Unsafe.As<Action<TState, int>>(tap.Callback);
-        IObserver<int> value = Unsafe.As<IObserver<int>>(observer);
+        IObserver<int> intObserver = Unsafe.As<IObserver<int>>(observer);
         TState state = tap.State;
         int start = range.Start;
         int count = range.Count;
@@ -480,7 +480,7 @@ internal static class DirectSequenceEmission
                 return;
             }
 
-            value.OnNext(raw);
+            intObserver.OnNext(raw);
         }
 
         // Reached only when every tap call succeeded.
@@ -607,7 +607,7 @@ internal static class DirectSequenceEmission
         IObserver<TAccumulate> observer)
     {
         // Valid only because TSource is int here, as checked in TrySubscribeAccumulated.
-        Func<TAccumulate, int, TAccumulate> value =
+        Func<TAccumulate, int, TAccumulate> intAccumulator =
             Unsafe.As<Func<TAccumulate, int, TAccumulate>>(accumulator);
         // With seed 0, a range from 1 to 3 and an adding accumulator, emitEachStep true sends 1, 3
         // and 6, while false sends only 6.
@@ -618,7 +618,7 @@ internal static class DirectSequenceEmission
         {
             // A failed step has already sent OnError, so returning here keeps OnCompleted from
             // following the error.
-            if (!TryStepAccumulator(value, ref current, start + index, observer))
+            if (!TryStepAccumulator(intAccumulator, ref current, start + index, observer))
             {
                 return;
             }
