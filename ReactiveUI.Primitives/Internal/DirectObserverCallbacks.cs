@@ -5,7 +5,6 @@
  * ToString prints the three delegate references in record style.
  */
 using System.Runtime.CompilerServices;
-using System.Text;
 
 namespace ReactiveUI.Primitives.Internal;
 
@@ -35,39 +34,4 @@ internal readonly record struct DirectObserverCallbacks<T>(
     /// <inheritdoc />
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void Completed() => OnCompleted();
-
-    /// <summary>
-    /// Formats the three delegate references on a single line.
-    /// </summary>
-    /// <returns>Single-line summary like <c>"DirectObserverCallbacks { OnNext = X, OnError = Y, OnCompleted = Z }"</c>.</returns>
-    public override string ToString()
-    {
-        StringBuilder builder = new();
-        builder.Append("DirectObserverCallbacks");
-        builder.Append(" { ");
-        // PrintMembers always appends all three members and returns true, so the space before the
-        // closing brace is always written, giving "DirectObserverCallbacks { OnNext = …, OnError =
-        // …, OnCompleted = … }".
-        if (PrintMembers(builder))
-        {
-            builder.Append(' ');
-        }
-
-        builder.Append('}');
-        return builder.ToString();
-    }
-
-    private bool PrintMembers(StringBuilder builder)
-    {
-        builder.Append("OnNext = ");
-        // Append(object) writes the delegate's ToString, which is its type name rather than the
-        // target method (for example System.Action`1[System.Int32] when T is int), and a null
-        // delegate appends nothing.
-        builder.Append(OnNext);
-        builder.Append(", OnError = ");
-        builder.Append(OnError);
-        builder.Append(", OnCompleted = ");
-        builder.Append(OnCompleted);
-        return true;
-    }
 }
