@@ -40,7 +40,7 @@ public sealed class MapMapSignal<TSource, TMiddle, TResult> : IRequireCurrentThr
     /// <summary>Reports whether the pipeline demands the current-thread observer.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public bool IsRequiredSubscribeOnCurrentThread() =>
-        global::ReactiveUI.Primitives.Internal.DirectSequenceEmission.RequiresCurrentThread(_source);
+        DirectSequenceEmission.RequiresCurrentThread(_source);
 
     /// <summary>Observes.</summary>
     public IDisposable Subscribe(IObserver<TResult> observer)
@@ -55,7 +55,7 @@ public sealed class MapMapSignal<TSource, TMiddle, TResult> : IRequireCurrentThr
         StagePair<Func<TSource, TMiddle>, Func<TMiddle, TResult>> stages = new(_first, _second);
         // The direct path goes first. Only when the source cannot run it does the code fall back
         // to a witness subscribing through the ordinary IObservable protocol.
-        if (global::ReactiveUI.Primitives.Internal.DirectSequenceEmission.TrySubscribeProjected(
+        if (DirectSequenceEmission.TrySubscribeProjected(
                 _source,
                 stages,
                 static (item, s) => s.Second(Unsafe.As<Func<int, TMiddle>>(s.First)(item)),
@@ -84,7 +84,7 @@ public sealed class MapMapSignal<TSource, TMiddle, TResult> : IRequireCurrentThr
     {
         // The callbacks are checked once, up front, before either the direct path or the fallback
         // touches the source.
-        DirectObserverCallbacks<TResult> callbacks = global::ReactiveUI.Primitives.Internal.DirectSequenceEmission.ValidateCallbacks(onNext, onError, onCompleted);
+        DirectObserverCallbacks<TResult> callbacks = DirectSequenceEmission.ValidateCallbacks(onNext, onError, onCompleted);
 
         // Both stages ride one value in a single call chain the JIT can
         // inline at both on the direct protocol — no intermediate
@@ -92,7 +92,7 @@ public sealed class MapMapSignal<TSource, TMiddle, TResult> : IRequireCurrentThr
         StagePair<Func<TSource, TMiddle>, Func<TMiddle, TResult>> stages = new(_first, _second);
         // Unlike the observer overload, this passes null for the second projection, so the
         // callback path offers only the first lambda to the direct protocol.
-        if (global::ReactiveUI.Primitives.Internal.DirectSequenceEmission.TrySubscribeProjectedCallbacks(
+        if (DirectSequenceEmission.TrySubscribeProjectedCallbacks(
                 _source,
                 stages,
                 static (item, s) => s.Second(Unsafe.As<Func<int, TMiddle>>(s.First)(item)),

@@ -34,8 +34,8 @@ public sealed class TakeUntilSignal<T, TOther> : IObservable<T>
     {
         // The constructor is public, so a direct call always builds the wrapper and skips the
         // shortcuts in Create.
-        ArgumentExceptionHelper.ThrowIfNull(source, "source");
-        ArgumentExceptionHelper.ThrowIfNull(other, "other");
+        ArgumentExceptionHelper.ThrowIfNull(source, nameof(source));
+        ArgumentExceptionHelper.ThrowIfNull(other, nameof(other));
         _source = source;
         _other = other;
     }
@@ -50,8 +50,8 @@ public sealed class TakeUntilSignal<T, TOther> : IObservable<T>
     /// <exception cref="ArgumentNullException"><paramref name="other"/> is <c>null</c>.</exception>
     public static IObservable<T> Create(IObservable<T> source, IObservable<TOther> other)
     {
-        ArgumentExceptionHelper.ThrowIfNull(source, "source");
-        ArgumentExceptionHelper.ThrowIfNull(other, "other");
+        ArgumentExceptionHelper.ThrowIfNull(source, nameof(source));
+        ArgumentExceptionHelper.ThrowIfNull(other, nameof(other));
 
         // Only the shared Empty and Never signal types of TOther count here. Any other stream,
         // even one that emits at once, always gets the wrapper.
@@ -83,7 +83,7 @@ public sealed class TakeUntilSignal<T, TOther> : IObservable<T>
     /// <exception cref="ArgumentNullException"><paramref name="source"/> is <c>null</c>.</exception>
     public static IObservable<T> CreateWithCancellation(IObservable<T> source, CancellationToken cancellationToken)
     {
-        ArgumentExceptionHelper.ThrowIfNull(source, "source");
+        ArgumentExceptionHelper.ThrowIfNull(source, nameof(source));
 
         // It's already cancelled.
         if (cancellationToken.IsCancellationRequested)
@@ -108,7 +108,7 @@ public sealed class TakeUntilSignal<T, TOther> : IObservable<T>
     /// <inheritdoc />
     public IDisposable Subscribe(IObserver<T> observer)
     {
-        ArgumentExceptionHelper.ThrowIfNull(observer, "observer");
+        ArgumentExceptionHelper.ThrowIfNull(observer, nameof(observer));
 
         // The trampoline is used if either stream requires it. The tuple state and the static
         // lambda avoid allocating a closure.

@@ -32,8 +32,8 @@ public sealed class TakeWhileSignal<T> : IObservable<T>
     /// <param name="predicate">The predicate.</param>
     public TakeWhileSignal(IObservable<T> source, Func<T, bool> predicate)
     {
-        ArgumentExceptionHelper.ThrowIfNull(source, "source");
-        ArgumentExceptionHelper.ThrowIfNull(predicate, "predicate");
+        ArgumentExceptionHelper.ThrowIfNull(source, nameof(source));
+        ArgumentExceptionHelper.ThrowIfNull(predicate, nameof(predicate));
         _source = source;
         _predicate = predicate;
     }
@@ -51,8 +51,8 @@ public sealed class TakeWhileSignal<T> : IObservable<T>
     /// </exception>
     public static IObservable<T> Create(IObservable<T> source, Func<T, bool> predicate)
     {
-        ArgumentExceptionHelper.ThrowIfNull(source, "source");
-        ArgumentExceptionHelper.ThrowIfNull(predicate, "predicate");
+        ArgumentExceptionHelper.ThrowIfNull(source, nameof(source));
+        ArgumentExceptionHelper.ThrowIfNull(predicate, nameof(predicate));
 
         // Already finite.
         if (source is not
@@ -70,7 +70,7 @@ public sealed class TakeWhileSignal<T> : IObservable<T>
     /// <inheritdoc />
     public IDisposable Subscribe(IObserver<T> observer)
     {
-        ArgumentExceptionHelper.ThrowIfNull(observer, "observer");
+        ArgumentExceptionHelper.ThrowIfNull(observer, nameof(observer));
 
         // Special case: Range(int, count).TakeWhile(x => x < limit) - emit indices directly.
         if (typeof(T) == typeof(int) && _source is RangeSignal range)

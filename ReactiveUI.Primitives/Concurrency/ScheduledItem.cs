@@ -5,6 +5,7 @@
  * for the ScheduledItem<TAbsolute> constructor.
  */
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace ReactiveUI.Primitives.Concurrency;
 
@@ -65,7 +66,7 @@ public static class ScheduledItem
     /// <param name="dueTime">The time when the action is due.</param>
     /// <returns>A new scheduled action.</returns>
     /// <exception cref="System.ArgumentNullException">scheduler.</exception>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static ScheduledItem<TAbsolute> Create<TAbsolute, TValue>(
         ISequencer scheduler,
         TValue state,
